@@ -13,6 +13,7 @@ namespace VirtualSoftwareScan.Tests
     {
         private static readonly string Root = FindRoot();
         private static readonly string Output = Path.Combine(Root, "src", "vscan", "bin", "Debug", "net48");
+        private static readonly string Exe = Path.Combine(Output, "VirtualSoftwareScan.exe");
         private readonly string temp = Directory.CreateTempSubdirectory("vscan-test").FullName;
 
         private string ClientDir => Path.Combine(temp, "client");
@@ -64,7 +65,7 @@ namespace VirtualSoftwareScan.Tests
             Directory.CreateDirectory(Path.Combine(dir, "docs"));
             if (withFiles)
             {
-                File.Copy(Path.Combine(Output, "VirtualSoftwareScan.exe"), Path.Combine(dir, "app.exe"));
+                File.Copy(Exe, Path.Combine(dir, "app.exe"));
                 File.WriteAllText(Path.Combine(dir, "docs", "readme.txt"), "read me");
             }
             return dir;
@@ -125,7 +126,7 @@ namespace VirtualSoftwareScan.Tests
 
             string dir = MakePackage("errors-test");
             Client("add", "errors-test", dir);
-            (exitCode, trace) = Run("mono", new[] { Path.Combine(Output, "VirtualSoftwareScan.exe"), "-debug" },
+            (exitCode, trace) = Run("mono", new[] { Exe, "-debug" },
                 new Dictionary<string, string>
                 {
                     ["APPV_VAPPNAME"] = "errors-unknown",
