@@ -557,7 +557,8 @@ namespace VirtualSoftwareScan
                         writer.WriteStartDocument();
                         writer.WriteStartElement("package");
                         writer.WriteAttributeString("Name", PackageName);
-                        writer.WriteAttributeString("LastScan", XmlConvert.ToString(DateTime.UtcNow));
+                        writer.WriteAttributeString("LastScan", XmlConvert.ToString(DateTime.UtcNow,
+                            XmlDateTimeSerializationMode.Utc));
 
                         foreach (AppVItem fi in ScannedFiles)
                         {
