@@ -55,11 +55,11 @@ namespace VirtualSoftwareScan
             Trace("{0}: {1}", ex.GetType(), ex.Message);
         }
 
-        private static RegistryKey FindRegistryKey(RegistryKey hive, string thisKey)
+        private static RegistryKey FindRegistryKey(RegistryKey rootKey, string keyName)
         {
             // Breadth first search using a queue data structure
             Queue<RegistryKey> queue = new Queue<RegistryKey>();
-            queue.Enqueue(hive);
+            queue.Enqueue(rootKey);
 
             while (queue.Count > 0)
             {
@@ -74,7 +74,7 @@ namespace VirtualSoftwareScan
                     RegistryKey subRegistryKey = currentKey.OpenSubKey(subKey);
 
                     // Check if the sub key this is what we looking for
-                    if (string.Equals(subKey, thisKey, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(subKey, keyName, StringComparison.OrdinalIgnoreCase))
                     {
                         return subRegistryKey;
                     }
