@@ -244,37 +244,37 @@ namespace VirtualSoftwareScan
                     @"SOFTWARE\Microsoft\SoftGrid",
                 };
 
-                RegistryKey packageRegistryKey = null;
+                RegistryKey softGridRegistryKey = null;
                 RegistryKey applicationsRegistryKey = null;
                 RegistryKey packagesRegistryKey = null;
 
                 foreach (string softgrid in SoftGridKeys)
                 {
-                    packageRegistryKey = Registry.LocalMachine.OpenSubKey(softgrid);
+                    softGridRegistryKey = Registry.LocalMachine.OpenSubKey(softgrid);
 
-                    if (packageRegistryKey != null)
+                    if (softGridRegistryKey != null)
                     {
-                        applicationsRegistryKey = FindRegistryKey(packageRegistryKey, "Applications");
+                        applicationsRegistryKey = FindRegistryKey(softGridRegistryKey, "Applications");
 
                         if (applicationsRegistryKey == null)
                         {
                             Trace("Cannot find registry sub key '{0}' in '{1}'.",
-                                "Applications", packageRegistryKey);
+                                "Applications", softGridRegistryKey);
                             continue;
                         }
 
-                        packagesRegistryKey = FindRegistryKey(packageRegistryKey, "Packages");
+                        packagesRegistryKey = FindRegistryKey(softGridRegistryKey, "Packages");
 
                         if (packagesRegistryKey == null)
                         {
                             Trace("Cannot find registry sub key '{0}' in '{1}'.",
-                                "Packages", packageRegistryKey);
+                                "Packages", softGridRegistryKey);
                             continue;
                         }
 
                         if (Program.TraceVerbose)
                         {
-                            string rootKeyName = packageRegistryKey.ToString();
+                            string rootKeyName = softGridRegistryKey.ToString();
 
                             string applicationsKeyName = applicationsRegistryKey.ToString();
                             if (applicationsKeyName.StartsWith(rootKeyName, StringComparison.OrdinalIgnoreCase))
@@ -296,7 +296,7 @@ namespace VirtualSoftwareScan
                     }
                 }
 
-                if (packageRegistryKey == null)
+                if (softGridRegistryKey == null)
                 {
                     Trace("Cannot find any of the following registry keys '{0}'",
                         string.Join("', '", SoftGridKeys));
@@ -318,9 +318,9 @@ namespace VirtualSoftwareScan
                 }
 
                 // Looking for the package friendly name
-                RegistryKey thisRegistryKey = FindRegistryKey(applicationsRegistryKey, PackageName);
+                RegistryKey thisApplicationRegistryKey = FindRegistryKey(applicationsRegistryKey, PackageName);
 
-                if (thisRegistryKey == null)
+                if (thisApplicationRegistryKey == null)
                 {
                     Trace("Cannot find registry sub key '{0}' in '{1}'.", PackageName,
                         applicationsRegistryKey);
@@ -328,12 +328,12 @@ namespace VirtualSoftwareScan
                 }
 
                 // Getting the path to the OSD file containing the package guid
-                this.DescriptionUrl = Convert.ToString(thisRegistryKey.GetValue("DescriptionURL"),
+                this.DescriptionUrl = Convert.ToString(thisApplicationRegistryKey.GetValue("DescriptionURL"),
                     CultureInfo.InvariantCulture);
                 if (string.IsNullOrEmpty(DescriptionUrl))
                 {
                     Trace("Cannot find registry value '{0}' in '{1}'.", "DescriptionURL",
-                        thisRegistryKey);
+                        thisApplicationRegistryKey);
                     return false;
                 }
 
