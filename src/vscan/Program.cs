@@ -356,7 +356,7 @@ namespace VirtualSoftwareScan
                     return false;
                 }
 
-                byte[] createdFileTimeBytes = (thisPackageRegistryKey.GetValue("Created") as byte[]);
+                byte[] createdFileTimeBytes = thisPackageRegistryKey.GetValue("Created") as byte[];
                 if (createdFileTimeBytes == null || createdFileTimeBytes.Length < 8)
                 {
                     Trace("Cannot find registry value '{0}' in '{1}'.", "Created",
