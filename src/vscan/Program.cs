@@ -557,15 +557,15 @@ namespace VirtualSoftwareScan
                         writer.WriteAttributeString("LastScan", XmlConvert.ToString(DateTime.UtcNow,
                             XmlDateTimeSerializationMode.Utc));
 
-                        foreach (AppVItem fi in ScannedFiles)
+                        foreach (AppVItem item in ScannedFiles)
                         {
                             writer.WriteStartElement("software");
-                            writer.WriteAttributeString("Name", fi.VersionInfo.FileDescription);
-                            writer.WriteAttributeString("Manufacturer", fi.VersionInfo.CompanyName);
+                            writer.WriteAttributeString("Name", item.VersionInfo.FileDescription);
+                            writer.WriteAttributeString("Manufacturer", item.VersionInfo.CompanyName);
 
-                            string version = string.IsNullOrEmpty(fi.VersionInfo.ProductVersion)
-                                ? fi.VersionInfo.FileVersion
-                                : fi.VersionInfo.ProductVersion;
+                            string version = string.IsNullOrEmpty(item.VersionInfo.ProductVersion)
+                                ? item.VersionInfo.FileVersion
+                                : item.VersionInfo.ProductVersion;
 
                             if (!string.IsNullOrEmpty(version))
                             {
@@ -574,11 +574,11 @@ namespace VirtualSoftwareScan
                             }
 
                             writer.WriteAttributeString("Version", version);
-                            writer.WriteAttributeString("Path", fi.FullName);
-                            writer.WriteAttributeString("Size", XmlConvert.ToString(fi.Length));
-                            writer.WriteAttributeString("Created", XmlConvert.ToString(fi.CreationTime));
-                            writer.WriteAttributeString("Modified", XmlConvert.ToString(fi.LastWriteTime));
-                            writer.WriteAttributeString("Language", fi.VersionInfo.Language);
+                            writer.WriteAttributeString("Path", item.FullName);
+                            writer.WriteAttributeString("Size", XmlConvert.ToString(item.Length));
+                            writer.WriteAttributeString("Created", XmlConvert.ToString(item.CreationTime));
+                            writer.WriteAttributeString("Modified", XmlConvert.ToString(item.LastWriteTime));
+                            writer.WriteAttributeString("Language", item.VersionInfo.Language);
                             writer.WriteAttributeString("PackageGUID", this.PackageGuid);
                             writer.WriteEndElement();
                         }
